@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json;
@@ -11,6 +12,7 @@ using Torritix.Client.Framework.Interfaces;
 using Torritix.Client.Framework.Interfaces.AgentEvents;
 using Torritix.Genoa.Agent.Host;
 using Torritix.Genoa.Agent.Interfaces;
+using Torritix.Genoa.Agent.Interfaces.DataModels;
 using Torritix.Genoa.Agent.Plugin.Common;
 using Torritix.Genoa.Agent.Plugin.Common.Policy.DataModels;
 using Torritix.Genoa.Agent.Plugin.PolicyManager;
@@ -88,10 +90,11 @@ namespace PolicyManager.Tests
             return new PluginPolicy { PluginId = id.ToString(), PolicyVersion = version, PolicyIteration = iteration, Policy = policy };
         }
 
-        public void Answer(params PluginPolicy[] policies)
-        {
-            File.WriteAllText(AnswerFile, JsonConvert.SerializeObject(new PolicyResponse(policies.ToList())));
-        }
+        public static string Response(params PluginPolicy[] policies) => JsonConvert.SerializeObject(new PolicyResponse(policies.ToList()));
+
+        public static PluginPolicy Own(string baseUri, long iteration = 1) => Policy(OwnId, $"{{\"BaseUri\":\"{baseUri}\"}}", iteration);
+
+        public void Answer(params PluginPolicy[] policies) => File.WriteAllText(AnswerFile, Response(policies));
 
         public void Register()
         {
@@ -168,6 +171,24 @@ namespace PolicyManager.Tests
         {
             Console.WriteLine($"Receiver {Id} got {(newPolicies as PluginPolicy)?.Policy ?? newPolicies}");
             Received.Enqueue(newPolicies);
+        }
+    }
+
+    /// <summary>
+    /// The agent's REST manager, for a test that needs the server to answer a status other than 200;
+    /// with no content, the request fails.
+    /// </summary>
+    internal sealed class Server : IRestManager
+    {
+        public string Content { get; set; }
+
+        public HttpStatusCode Status { get; set; } = HttpStatusCode.OK;
+
+        public bool QueueRequestSync(AgentRestRequest request)
+        {
+            request.StatusCode = Status;
+            request.Content = Content;
+            return Content != null;
         }
     }
 

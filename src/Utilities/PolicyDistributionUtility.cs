@@ -79,7 +79,7 @@ namespace Torritix.Genoa.Agent.Plugin.PolicyManager.Utilities
             log?.Debug($"Found {newPolicies.PluginPolicies.Count} policies to distribute");
 
             // Identify if there are plugins that exist which should be modifying the policies
-            ProcessPolicyModifications(newPolicies.PluginPolicies);
+            ProcessPolicyModifications(newPolicies.PluginPolicies, log);
 
             // Sort the policies to ensure that DCFComms is configured to communicate with Torritix backend first.
             var sortedPolicies = new List<PluginPolicy>();
