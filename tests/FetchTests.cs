@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using Torritix.Client.Framework.Interfaces.AgentEvents;
 using Torritix.Genoa.Agent.Host;
 using Torritix.Genoa.Agent.Plugin.Common.Policy.DataModels;
@@ -134,6 +135,31 @@ namespace PolicyManager.Tests
             {
                 Environment.SetEnvironmentVariable("MaxPolicyDumpFiles", null);
             }
+        }
+
+        [Fact]
+        public void TheStoreCanBeReadForADumpWhileAnotherThreadUpdatesIt()
+        {
+            var agent = new AgentHost(Directory.CreateTempSubdirectory().FullName);
+            agent.AddPlugin(new Receiver(OtherId));
+            agent.AddPlugin(new Receiver(ThirdId));
+            var utility = new PolicyManagerDataUtility(agent, null);
+            var writer = Task.Run(() =>
+            {
+                for (int i = 0; i < 200; i++)
+                {
+                    utility.ResetPolicyManagementState();
+                    utility.TryUpdatePolicyStore(OtherId, Policy(OtherId, "{}"));
+                    utility.TryUpdatePolicyStore(ThirdId, Policy(ThirdId, "{}"));
+                }
+            });
+
+            while (!writer.IsCompleted)
+            {
+                _ = utility.ValidPolicyResponse;
+            }
+
+            writer.Wait();
         }
 
         [Fact]

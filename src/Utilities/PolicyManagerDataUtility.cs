@@ -51,17 +51,21 @@ namespace Torritix.Genoa.Agent.Plugin.PolicyManager.Utilities
             // dictionary; null stands for both "no policies" and "only null entries".
             get
             {
-                // Do we have any policies?
-                if (pluginPolicies.Any())
+                // Provide thread protection: the dictionary is read while other threads update it
+                lock (SyncObject)
                 {
-                    // We know we have some policies, but just make sure they are populated with valid policy objects first before we use them
-                    var validPolicyEntries = pluginPolicies.Values.Where(policy => policy != null)?.ToList();
-                    // Returning null instead of an empty response lets SecureSavePolicyStore skip
-                    // writing an empty cache.
-                    if (validPolicyEntries != null && validPolicyEntries.Any())
+                    // Do we have any policies?
+                    if (pluginPolicies.Any())
                     {
-                        // Return the list
-                        return new PolicyResponse(validPolicyEntries);
+                        // We know we have some policies, but just make sure they are populated with valid policy objects first before we use them
+                        var validPolicyEntries = pluginPolicies.Values.Where(policy => policy != null)?.ToList();
+                        // Returning null instead of an empty response lets SecureSavePolicyStore skip
+                        // writing an empty cache.
+                        if (validPolicyEntries != null && validPolicyEntries.Any())
+                        {
+                            // Return the list
+                            return new PolicyResponse(validPolicyEntries);
+                        }
                     }
                 }
 
