@@ -1,5 +1,3 @@
-// File: ../../Torritix.Genoa.Agent.Plugin.PolicyManager/Utilities/DefaultPolicy.cs
-
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,5 +1,3 @@
-// File: ../../Torritix.Genoa.Agent.Plugin.PolicyManager/Utilities/PolicyManagerData.cs
-
 using Torritix.Genoa.Agent.Interfaces;
 using Torritix.Genoa.Agent.Interfaces.DataModels;
 using Torritix.Genoa.Agent.Plugin.Common.Policy.DataModels;
