@@ -519,7 +519,7 @@ namespace Torritix.Genoa.Agent.Plugin.PolicyManager
             return _policyMgrDataUtility.ValidPolicyResponse ?? Utilities.DefaultPolicy.DefaultPolicyResponse;
 
             // Flags a retry if the policy response was null. Returns the policy response that was sent.
-            PolicyResponse updateRetryOnNull(in PolicyResponse policyResponse, out bool isRetryRequired)
+            PolicyResponse updateRetryOnNull(PolicyResponse policyResponse, out bool isRetryRequired)
             {
                 // A non-null cached response means no retry is needed. A null one forces a
                 // staggered retry.
@@ -759,8 +759,6 @@ namespace Torritix.Genoa.Agent.Plugin.PolicyManager
                     ProcessSessionChangeEvent(eventManagerArgs);
                 }
             } while (eventManagerArgs != null);
-
-            return;
         }
 
         /// <summary>

@@ -88,7 +88,7 @@ namespace Torritix.Genoa.Agent.Plugin.PolicyManager.Utilities
             IAgent p_agent,
             ILog p_log) : base(p_agent, p_log)
         {
-            // Initialize the PolicyDump Piced
+            // Initialize the policy dump path
             policyDumpPath = Path.Combine(Agent.AgentDataDirectory, @"Policy");
 
             // Make sure the target directory is really a directory and create if necessary
@@ -198,7 +198,7 @@ namespace Torritix.Genoa.Agent.Plugin.PolicyManager.Utilities
             catch
             {
                 // Nothing was found this is not neccessarily an error but is rare.
-                Log?.Warning($"{nameof(TryGetPolicy)}: Policy store did not " + $"contain a policy for plugin '{pluginId}'");
+                Log?.Warning($"{nameof(TryGetPolicy)}: Policy store did not contain a policy for plugin '{pluginId}'");
                 // Callers cannot tell a missing policy from another error; both return false.
                 return false;
             }
@@ -223,7 +223,7 @@ namespace Torritix.Genoa.Agent.Plugin.PolicyManager.Utilities
             catch
             {
                 // The policy store rejected the proposed policy
-                Log?.Error($"{nameof(TryUpdatePolicyStore)}: Policy store refused to accept plugin '{pluginId}'" + $" policy.");
+                Log?.Error($"{nameof(TryUpdatePolicyStore)}: Policy store refused to accept plugin '{pluginId}' policy.");
                 // A rejected update leaves the previously stored policy for that plugin unchanged.
                 return false;
             }
@@ -325,7 +325,7 @@ namespace Torritix.Genoa.Agent.Plugin.PolicyManager.Utilities
                         // Attempt to add this plugin policy
                         if (TryUpdatePolicyStore(pluginId, pluginPolicy) != true)
                         {
-                            // The policy store refused this policy like as if it were valid
+                            // The policy store refused this policy as invalid
                             Log?.Error($"{nameof(SecureLoadPolicyStore)}: The cached policy for plugin '{pluginId}' was invalid. Discarding...");
                             // Cached policies are revalidated, so a plugin whose rules changed
                             // rejects stale settings.
@@ -504,7 +504,7 @@ namespace Torritix.Genoa.Agent.Plugin.PolicyManager.Utilities
 
             // The zero-padded, year-first timestamp makes sorting by name the same as sorting by
             // time, which the oldest-first deletion depends on.
-            return String.Format(@"Policy-" + DateTime.Now.ToString("yyyy-MM-ddTHH-mm-ss", System.Globalization.CultureInfo.InvariantCulture) + ".json");
+            return "Policy-" + DateTime.Now.ToString("yyyy-MM-ddTHH-mm-ss", System.Globalization.CultureInfo.InvariantCulture) + ".json";
         }
         #endregion
 
